@@ -10,7 +10,7 @@ using BetterRiskRewardLoot.Runtime;
 namespace BetterRiskRewardLoot
 {
     /// <summary>
-    /// The plugin Guid is also the Harmony id, so UnpatchSelf in the failure path removes only this
+    /// The plugin Guid is also the Harmony id, so UnpatchAll(harmony.Id) in the failure path removes only this
     /// plugin's patches.
     /// </summary>
     [BepInPlugin(Guid, "Better Risk Reward Loot", Version)]
@@ -45,7 +45,7 @@ namespace BetterRiskRewardLoot
                 RuntimeStatus.Ready = false;
                 Logger.LogWarning($"BRRL: desativado; nenhum ajuste de recompensa: {ex.GetType().Name}: {ex.Message}");
                 // Patches applied before a later failure are removed again.
-                try { harmony.UnpatchSelf(); }
+                try { harmony.UnpatchAll(harmony.Id); }
                 catch (Exception cleanup) { RuntimeStatus.Fault(cleanup); }
             }
         }
@@ -342,6 +342,7 @@ namespace BetterRiskRewardLoot.Runtime
             long affixes = BattleHooks.AffixesFor(manager, recipient);
             if (affixes == 0 && LocalScope<RollContext>.Current == null)
                 return manager.GetItemChoices(level, recipient, boss);
+            if (affixes != 0) RuntimeStatus.Detail("BRRL: recompensa com afixos=" + affixes);
             using (LocalScope<RollContext>.Push(affixes == 0 ? null : new RollContext(affixes, boss != null))) return manager.GetItemChoices(level, recipient, boss);
         }
 
@@ -360,7 +361,7 @@ namespace BetterRiskRewardLoot.Runtime
         {
             var context = LocalScope<RollContext>.Current;
             if (context == null || !context.Boss) return;
-            try { var item = __instance.ItemInfo; if (item != null) __result = AffixCurve.Weight(item.Rarity, __result, context.Affixes); }
+            try { var item = __instance.ItemInfo; if (item != null) __result = AffixCurve.Weight((LootRank)item.Rarity, __result, context.Affixes); }
             catch (Exception ex) { RuntimeStatus.Fault(ex); }
         }
 
@@ -381,7 +382,7 @@ namespace BetterRiskRewardLoot.Runtime
         {
             var context = LocalScope<RollContext>.Current;
             if (context == null) return Game.RandomBasedOnWeight(items, getWeight, rand);
-            return Game.RandomBasedOnWeight(items, item => AffixCurve.Weight(item.rarity, getWeight(item), context.Affixes), rand);
+            return Game.RandomBasedOnWeight(items, item => AffixCurve.Weight((LootRank)item.rarity, getWeight(item), context.Affixes), rand);
         }
     }
 

@@ -481,11 +481,6 @@ namespace BetterRiskRewardLoot.Runtime
             .Select(method => method.MakeGenericMethod(typeof(ChanceByQuality)))
             .Single(method => method.GetParameters().Select(p => p.ParameterType)
                 .SequenceEqual(new[] { typeof(List<ChanceByQuality>), typeof(Func<ChanceByQuality, float>), typeof(System.Random) }));
-        /// <summary>
-        /// If Harmony lacks this field the value is null, and Replace rejects every call.
-        /// </summary>
-        static readonly System.Reflection.FieldInfo InstructionLabels =
-            typeof(HarmonyLib.CodeInstruction).GetField("labels");
         static int populatedRewrites, fallbackRewrites;
 
         internal static IEnumerable<HarmonyLib.CodeInstruction> PopulateCall(IEnumerable<HarmonyLib.CodeInstruction> instructions) =>
@@ -510,7 +505,7 @@ namespace BetterRiskRewardLoot.Runtime
             // Exactly one unlabelled direct call outside any block, whose full
             // argument list and return type match the static hook.
             if (matches.Length != 1 || matches[0].opcode != System.Reflection.Emit.OpCodes.Call
-                || !(InstructionLabels?.GetValue(matches[0]) is System.Collections.IList labels) || labels.Count != 0
+                || matches[0].labels.Count != 0
                 || matches[0].blocks.Count != 0 || !to.IsStatic
                 || !fromArgs.SequenceEqual(to.GetParameters().Select(p => p.ParameterType))
                 || from.ReturnType != to.ReturnType)
